@@ -201,10 +201,10 @@ namespace BalancedIdolRefinement
             var list = new List<Piece.Requirement>(ingredients.Length);
             // For each ingredient, the first name variant that resolves to an ItemDrop is used, so
             // the list order sets the preference.
-            foreach ((string[] chosenVariants, int amount) in ingredients)
+            foreach ((string[] variants, int amount) in ingredients)
             {
                 ItemDrop material = null;
-                foreach (string variant in chosenVariants)
+                foreach (string variant in variants)
                 {
                     GameObject prefab = db.GetItemPrefab(variant);
                     if (prefab != null)
@@ -219,7 +219,7 @@ namespace BalancedIdolRefinement
 
                 if (material == null)
                 {
-                    Log?.LogWarning($"Could not find material prefab ({string.Join("/", chosenVariants)}) in ObjectDB.");
+                    Log?.LogWarning($"Could not find material prefab ({string.Join("/", variants)}) in ObjectDB.");
                     // A missing material is dropped with a warning, so the recipe may end up with
                     // fewer ingredients than listed.
                     continue;
@@ -254,10 +254,10 @@ namespace BalancedIdolRefinement
                 }
             }
 
-            PieceTable forgeStations = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
-            if (forgeStations?.m_pieces != null)
+            PieceTable hammerPieces = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+            if (hammerPieces?.m_pieces != null)
             {
-                foreach (GameObject piece in forgeStations.m_pieces)
+                foreach (GameObject piece in hammerPieces.m_pieces)
                 {
                     if (piece == null)
                     {
