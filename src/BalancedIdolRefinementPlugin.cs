@@ -34,10 +34,6 @@ namespace BalancedIdolRefinement
         private static readonly string[] ForgeStations = { "forge", "piece_forge", "$piece_forge" };
         private static readonly string[] BlackForgeStations = { "piece_blackforge", "blackforge", "$piece_blackforge" };
 
-        public BalancedIdolRefinementPlugin()
-        {
-        }
-
         private void Awake()
         {
             Log = Logger;
