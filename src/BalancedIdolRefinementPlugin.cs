@@ -500,9 +500,8 @@ namespace BalancedIdolRefinement
 
             for (int i = 0; i < list.Count; i++)
             {
-                // LoadsField matches both ldfld and ldflda; the inserted Pop assumes the field
-                // value was pushed, so an address load would leave the stack typed wrong for the
-                // following code.
+                // LoadsField with its default argument matches ldfld but not ldflda, so the
+                // inserted Pop always removes a pushed field value, never an address.
                 if (breakChanceField != null && list[i].LoadsField(breakChanceField))
                 {
                     // The original load stays in place so any branch labels on it still land
